@@ -12,7 +12,6 @@ using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -33,7 +32,7 @@ namespace DalriFen
             AddFile("kag", owner.Config);
             // The "races" group exists only when that plugin is loaded. Server and client must
             // agree on this, or Apply rejects the packet.
-            if (Chainloader.PluginInfos.TryGetValue("com.quatetra.racesofvalheim", out PluginInfo info) && info.Instance != null)
+            if (Chainloader.PluginInfos.TryGetValue("com.nandor.racesofvalheim", out PluginInfo info) && info.Instance != null)
                 AddFile("races", info.Instance.Config);
         }
         /// <summary>
@@ -190,9 +189,8 @@ namespace DalriFen
             MethodInfo method=AccessTools.Method(typeof(EnvMan),target)??throw new MissingMethodException(typeof(EnvMan).FullName,target);
             harmony.Patch(method,prefix:new HarmonyMethod(typeof(DayNightCycle),prefix){priority=Priority.Last});
             var owned=Harmony.GetPatchInfo(method);
-            // Fails loudly if the prefix is not registered under the "kingsandgods.additional"
-            // owner, so the Harmony instance must use that id.
-            if(owned==null||!owned.Prefixes.Any(p=>p.owner=="kingsandgods.additional"&&p.PatchMethod.Name==prefix)) throw new InvalidOperationException("Time patch was not installed: "+target);
+            // Fails loudly if the prefix is not registered under this Harmony instance's own id.
+            if(owned==null||!owned.Prefixes.Any(p=>p.owner==harmony.Id&&p.PatchMethod.Name==prefix)) throw new InvalidOperationException("Time patch was not installed: "+target);
         }
         internal static void Bind(ConfigFile config)
         {
@@ -433,5 +431,19 @@ namespace DalriFen
         /// is active, so repeated ticks do nothing extra.
         /// </summary>
         static void Hide(object value){GameObject g=value as GameObject; if(g==null&&value is Component)g=((Component)value).gameObject;if(g!=null&&g.activeSelf)g.SetActive(false);}
+    }
+
+    internal static class SkillsButton
+    {
+        static MethodInfo toggle;
+        internal static void Install(Harmony harmony)
+        {
+            Type window=AccessTools.TypeByName("PassiveTree.UI.TreeWindow")??throw new MissingMemberException("PassiveTree.UI.TreeWindow");
+            toggle=AccessTools.Method(window,"Toggle")??throw new MissingMethodException(window.FullName,"Toggle");
+            MethodInfo open=AccessTools.Method(typeof(InventoryGui),"OnOpenSkills")??throw new MissingMethodException(typeof(InventoryGui).FullName,"OnOpenSkills");
+            // The inventory's Skills button opens the passive tree instead of the game's skills dialog.
+            harmony.Patch(open,prefix:new HarmonyMethod(typeof(SkillsButton),"OpenTree"){priority=Priority.First});
+        }
+        static bool OpenTree(){toggle.Invoke(null,null);return false;}
     }
 }
