@@ -48,9 +48,12 @@ namespace DalriFen
                    "# Races: " + string.Join(", ", Names) + ". Unlisted players are Human.\n";
         }
 
-        public static RaceAssignments Parse(string text)
+        /// <summary>
+        /// The "key: value" lines of a file, blank and # lines skipped, each with "Line n: " to name it in errors. A line
+        /// without ':' throws.
+        /// </summary>
+        internal static IEnumerable<(string Where, string Key, string Value)> Entries(string text, string expected)
         {
-            RaceAssignments parsed = new RaceAssignments();
             string[] lines = text.Split('\n');
             for (int i = 0; i < lines.Length; i++)
             {
@@ -58,9 +61,18 @@ namespace DalriFen
                 if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
                 string where = "Line " + (i + 1) + ": ";
                 int colon = line.IndexOf(':');
-                if (colon < 0) throw new FormatException(where + "expected <SteamID64>: <race>.");
-                string id = FromSocketName(line.Substring(0, colon).Trim());
-                string race = Canonical(line.Substring(colon + 1));
+                if (colon < 0) throw new FormatException(where + "expected " + expected + ".");
+                yield return (where, line.Substring(0, colon).Trim(), line.Substring(colon + 1));
+            }
+        }
+
+        public static RaceAssignments Parse(string text)
+        {
+            RaceAssignments parsed = new RaceAssignments();
+            foreach ((string where, string key, string value) in Entries(text, "<SteamID64>: <race>"))
+            {
+                string id = FromSocketName(key);
+                string race = Canonical(value);
                 if (id == null) throw new FormatException(where + "invalid SteamID64.");
                 if (race == null) throw new FormatException(where + "unknown race. Races: " + string.Join(", ", Names) + ".");
                 if (parsed.races.ContainsKey(id)) throw new FormatException(where + "SteamID64 " + id + " is listed twice.");

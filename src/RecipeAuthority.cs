@@ -34,24 +34,18 @@ namespace DalriFen
         static SortedDictionary<string, KeyValuePair<string, int>[]> Parse(string text)
         {
             SortedDictionary<string, KeyValuePair<string, int>[]> parsed = new SortedDictionary<string, KeyValuePair<string, int>[]>(StringComparer.Ordinal);
-            string[] lines = text.Split('\n');
-            for (int i = 0; i < lines.Length; i++)
+            const string Expected = "<item>: <resource>:<amount>, ...";
+            foreach ((string where, string item, string value) in RaceAssignments.Entries(text, Expected))
             {
-                string line = lines[i].Trim();
-                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
-                string where = "Line " + (i + 1) + ": ";
-                int colon = line.IndexOf(':');
-                string item = colon > 0 ? line.Substring(0, colon).Trim() : "";
                 List<KeyValuePair<string, int>> resources = new List<KeyValuePair<string, int>>();
-                foreach (string part in colon > 0 ? line.Substring(colon + 1).Split(',') : new string[0])
+                foreach (string part in value.Split(','))
                 {
                     string[] pair = part.Split(':');
                     int amount;
-                    if (pair.Length != 2 || pair[0].Trim().Length == 0 || !int.TryParse(pair[1].Trim(), out amount)) throw new FormatException(where + "expected <item>: <resource>:<amount>, ...");
+                    if (item.Length == 0 || pair.Length != 2 || pair[0].Trim().Length == 0 || !int.TryParse(pair[1].Trim(), out amount)) throw new FormatException(where + "expected " + Expected + ".");
                     if (amount < 1) throw new FormatException(where + "amounts must be at least 1.");
                     resources.Add(new KeyValuePair<string, int>(pair[0].Trim(), amount));
                 }
-                if (item.Length == 0 || resources.Count == 0) throw new FormatException(where + "expected <item>: <resource>:<amount>, ...");
                 if (parsed.ContainsKey(item)) throw new FormatException(where + item + " is listed twice.");
                 parsed.Add(item, resources.ToArray());
             }

@@ -35,7 +35,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -49,12 +48,10 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
-            Chainloader.PluginInfos[metadata.GUID] = Info;
+            Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Instance = this };
         }
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
@@ -92,8 +89,7 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
-        public string Description { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

@@ -40,9 +40,7 @@ namespace DalriFen.Tests
             Server();
             string config = Last(Peer, ConfigRpc), recipes = Last(Peer, Recipes);
             Restart();
-            Load();
-            Host.StartWorld(false, false);
-            Frames(1);
+            Client();
             Deliver(1, ConfigRpc, config);
             Deliver(1, Recipes, recipes);
             Frames(1);
@@ -69,8 +67,7 @@ namespace DalriFen.Tests
             Assert.Equal(2070, env.m_skipToTime);
             Assert.Equal(70 / 12d, env.m_timeSkipSpeed, 9);
             Restart();
-            Load();
-            Host.StartWorld(false, false);
+            Client();
             EnvMan.instance.SkipToMorning();
             Assert.False(EnvMan.instance.m_skipTime);
         }

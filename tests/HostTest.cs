@@ -65,6 +65,17 @@ namespace DalriFen.Tests
         }
 
         /// <summary>
+        /// A client of server peer 1 that has said Hello.
+        /// </summary>
+        protected GameObject Client()
+        {
+            Load();
+            GameObject world = Host.StartWorld(false, false);
+            Frames(1);
+            return world;
+        }
+
+        /// <summary>
         /// Ends this run of the host and starts the next one in a fresh config folder.
         /// </summary>
         protected void Restart()

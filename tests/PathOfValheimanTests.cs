@@ -55,9 +55,7 @@ namespace DalriFen.Tests
             Assert.Equal("server", ConfigSync.Applied);
             string adminConfig = Last(Peer, ConfigRpc), playerConfig = Last(8, ConfigRpc);
             Restart();
-            Load();
-            Host.StartWorld(false, false);
-            Frames(1);
+            Client();
             Deliver(1, ConfigRpc, playerConfig);
             Assert.False(DifficultyAdmin.CanEdit);
             Deliver(1, ConfigRpc, adminConfig);

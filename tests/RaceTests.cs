@@ -47,9 +47,7 @@ namespace DalriFen.Tests
             string config = Last(Peer, ConfigRpc);
             Assert.Equal("Dwarf", Last(Peer, Assign));
             Restart();
-            Load();
-            Host.StartWorld(false, false);
-            Frames(1);
+            Client();
             Assert.Equal("1.5.0", Last(1, Hello));
             Deliver(1, Assign, "Dwarf");
             Frames(3);

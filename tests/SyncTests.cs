@@ -32,9 +32,7 @@ namespace DalriFen.Tests
             Server();
             string config = Last(Peer, ConfigRpc);
             Restart();
-            Load();
-            GameObject world = Host.StartWorld(false, false);
-            Frames(1);
+            GameObject world = Client();
             Deliver(99, ConfigRpc, config);
             Deliver(1, ConfigRpc, config.Replace("KAGCFG2\n", "KAGCFG2\nkag\tAA==\tAA==\tAA==\n"));
             Assert.Equal("21", Setting(plugin.Config, "DayDurationMinutes").GetSerializedValue());
@@ -71,10 +69,8 @@ namespace DalriFen.Tests
             Frames(2);
             Assert.Equal(3, Sent(Peer, Recipes).Length);
             Restart();
-            Load();
-            GameObject world = Host.StartWorld(false, false);
+            GameObject world = Client();
             Recipe torch = Recipe("Torch");
-            Frames(1);
             Deliver(1, Recipes, "KAGRCP3\nTorch: Resin:5\n");
             Frames(3);
             Assert.Equal("Resin:5", Requirements(torch));
@@ -102,9 +98,7 @@ namespace DalriFen.Tests
             Assert.Equal("Stone:3", Requirements(Recipe("Club")));
             Assert.Single(Sent(Peer, Recipes));
             Restart();
-            Load();
-            Host.StartWorld(false, false);
-            Frames(1);
+            Client();
             Deliver(1, Recipes, "KAGRCP2\nClub: Stone:1\n");
             Frames(1);
             Assert.Contains("Server recipes rejected: Invalid recipe packet", Output);
