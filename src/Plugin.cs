@@ -399,7 +399,7 @@ namespace DalriFen
             }
             // Peers no longer listed lose all per-peer state. A rejoin under the same uid then
             // redoes the full handshake and gets fresh sends.
-            foreach (long id in firstSeen.Keys.ToArray()) if (!present.Contains(id))
+            foreach (long id in firstSeen.Keys.Union(verified).ToArray()) if (!present.Contains(id))
             {
                 firstSeen.Remove(id); verified.Remove(id); sentConfig.Remove(id); configConfirmed.Remove(id);
                 sentRecipes.Remove(id); recipesConfirmed.Remove(id);

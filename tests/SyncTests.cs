@@ -14,6 +14,7 @@ namespace DalriFen.Tests
             Server();
             AddPeer(8, "76561198000000002");
             AddPeer(9, "playfab/4F2A77C1B0");
+            Deliver(8, Hello, "1.5.0");
             Deliver(9, Hello, "1.5.0");
             Deliver(Peer, ConfigAck, "1.5.0");
             Deliver(Peer, RecipesAck, "1.5.0");
@@ -22,6 +23,10 @@ namespace DalriFen.Tests
             Frames(3);
             Assert.Equal(Peer, Assert.Single(ZNet.instance.GetPeers()).m_uid);
             Assert.Contains("Disconnecting peer8", Output);
+            Frames(1);
+            AddPeer(8, "76561198000000002");
+            Deliver(8, Hello, "1.5.0");
+            Assert.Equal(2, Sent(8, ConfigRpc).Length);
         }
 
         [Fact]
