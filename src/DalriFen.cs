@@ -277,7 +277,7 @@ namespace DalriFen
         /// While enabled, three specific global keys are forced to fixed answers. Every other key
         /// falls through to the original.
         /// </summary>
-        static bool KeepKey(GlobalKeys __0,ref bool __result){if(!Enabled)return true;if(__0==(GlobalKeys)23){__result=true;return false;}if(__0==(GlobalKeys)20||__0==(GlobalKeys)21){__result=false;return false;}return true;}
+        static bool KeepKey(GlobalKeys __0,ref bool __result){if(!Enabled)return true;if(__0==GlobalKeys.DeathKeepInventory){__result=true;return false;}if(__0==GlobalKeys.DeathDeleteItems||__0==GlobalKeys.DeathDeleteUnequipped){__result=false;return false;}return true;}
     }
 
     internal static class DemigodRunes
