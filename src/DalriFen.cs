@@ -254,10 +254,10 @@ namespace DalriFen
             Patch(h,AccessTools.Method(typeof(PlayerProfile),"HaveDeathPoint"),"NoSkull");
             Patch(h,AccessTools.Method(typeof(Minimap),"AddPin"),"NoPin");
             Patch(h,AccessTools.Method(typeof(ZoneSystem),"GetGlobalKey",new[]{typeof(GlobalKeys)}),"KeepKey");
-            var g=AccessTools.TypeByName("PassiveTree.Permadeath");
+            var permadeath=AccessTools.TypeByName("PassiveTree.Permadeath");
             // That type is optional. When present, its item destruction is skipped while the rule
             // is enabled.
-            if(g!=null) Patch(h,AccessTools.Method(g,"DestroyItems"),"NoGrave");
+            if(permadeath!=null) Patch(h,AccessTools.Method(permadeath,"DestroyItems"),"NoGrave");
         }
         static void Patch(Harmony h,MethodInfo m,string prefix){if(m==null)throw new MissingMethodException("Death rule target: "+prefix);h.Patch(m,prefix:new HarmonyMethod(typeof(DeathRules),prefix){priority=Priority.First});}
         static void Begin(out int __state){__state=dying;if(Enabled)dying++;}

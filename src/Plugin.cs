@@ -112,15 +112,15 @@ namespace DalriFen
                 Patch(raceType, "Select" + RaceAssignments.Canonical(race), nameof(SelectionGuard), null);
             Patch(NeedType("RacesOfValheim.RaceMenuWard"), "TryPlaceAtSpawn", nameof(Block), null);
             Patch(NeedType("RacesOfValheim.RaceMenuWardUI"), "Show", nameof(Block), null);
-            Type logo = AccessTools.TypeByName("PassiveTree.UI.GameLogo");
+            Type gameLogo = AccessTools.TypeByName("PassiveTree.UI.GameLogo");
             // This block is optional as a whole. Once the logo type exists, NeedType makes the
             // other types it uses mandatory.
-            if (logo != null)
+            if (gameLogo != null)
             {
                 GearInterface.Install(harmony);
                 SkillsButton.Install(harmony);
-                Patch(logo, "Ours", nameof(LogoPrefix), null);
-                Patch(logo, "Apply", null, nameof(LogoPositionPostfix));
+                Patch(gameLogo, "Ours", nameof(LogoPrefix), null);
+                Patch(gameLogo, "Apply", null, nameof(LogoPositionPostfix));
                 Patch(NeedType("PassiveTree.UI.MenuDiscord"), "Add", null, nameof(DiscordPostfix));
                 Patch(NeedType("PassiveTree.UI.TreeWindow"), "BuildTopBar", null, nameof(TreePostfix));
                 Type wizard = NeedType("PassiveTree.UI.SetupWizard");
