@@ -220,7 +220,7 @@ namespace DalriFen
         /// Morning of day n is n × cycle + night × 30, which is half the night in seconds. With the
         /// defaults that is n × 1800 + 270, and 270 equals 0.15 × 1800.
         /// </summary>
-        static bool Morning(int __0,ref double __result){__result=(double)__0*CycleSeconds+night.Value*30d;return false;}
+        static bool Morning(int __0,ref double __result){__result=__0*CycleSeconds+night.Value*30d;return false;}
         static bool Sleep(ref bool ___m_skipTime,ref double ___m_skipToTime,ref double ___m_timeSkipSpeed)
         {
             // Returning false here stops the original skip from running on clients as well.

@@ -322,9 +322,8 @@ namespace DalriFen
             fileStamp = stamp;
             try
             {
-                RaceAssignments parsed = RaceAssignments.Parse(File.ReadAllText(assignmentFile));
-                assignments = parsed;
-                Logger.LogInfo("Loaded server race assignments: " + parsed.Count + " SteamID64 entries. Unlisted players: Human.");
+                assignments = RaceAssignments.Parse(File.ReadAllText(assignmentFile));
+                Logger.LogInfo("Loaded server race assignments: " + assignments.Count + " SteamID64 entries. Unlisted players: Human.");
             }
             catch (Exception exception) { Logger.LogError("Invalid race file; keeping last valid assignments. " + exception.Message); }
         }
